@@ -53,7 +53,7 @@ namespace Brimerel.MIP.AI.AIEngine
         public async Task<Dictionary<string, string>> GetTemperature()
         {
             var connectedInstruments = await _instrumentFacade.GetConnectedInstruments();
-            IEnumerable<InstrumentInfo> instrumentInfo = from x in connectedInstruments where x.State != InstrumentState.Unreachable select x;
+            IEnumerable<InstrumentInfo> instrumentInfo = from x in connectedInstruments where x.SerialNumber == _instrumentInfo.SerialNumber && x.State != InstrumentState.Unreachable select x;
             Dictionary<string, string> dictionary = new Dictionary<string, string>();
 
             // Get temperature only if Instrument is connected.
@@ -139,7 +139,7 @@ namespace Brimerel.MIP.AI.AIEngine
         /// <returns>o2GasAtmosphere and co2GasAtmosphere Levels (Dictionary).</returns>
         public async Task<Dictionary<string, string>> GetAtmosphere()
         {
-            var instrumentInfo = await _instrumentFacade.GetConnectedInstruments();
+            var instrumentInfo = (await _instrumentFacade.GetConnectedInstruments()).Where(x => x.SerialNumber == _instrumentInfo.SerialNumber);
             var instrument = await _instrumentFacade.GetInstrument(_instrumentInfo.SerialNumber);
             Dictionary<string, string> dictionary = new Dictionary<string, string>();
 

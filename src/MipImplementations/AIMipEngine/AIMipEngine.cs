@@ -98,8 +98,8 @@ namespace Brimerel.MIP.AI.AIEngine
                 _instrumentFacade.InstrumentInfoUpdate -= instrumentFacade_InstrumentInfoUpdate;
                 _instrumentFacade.InstrumentUpdated -= new EventHandler<Instrument>(instrumentFacade_InstrumentUpdated);
                 _instrumentFacade.InstrumentProcedure -= instrumentFacade_InstrumentProcedure;
-                _instrumentInfoUpdateTimer.Elapsed -= instrumentFacade_instrumentInfoUpdateTimer_Elapsed;
-                _instrumentInfoUpdateTimer.Stop();
+                if (_instrumentInfoUpdateTimer != null) _instrumentInfoUpdateTimer.Elapsed -= instrumentFacade_instrumentInfoUpdateTimer_Elapsed;
+                _instrumentInfoUpdateTimer?.Stop();
             }
 
             DisposeEventHandlers();
