@@ -238,7 +238,7 @@ namespace Brimerel.MIP.AI.AIEngine
         public void Close()
         {
             ReleaseEngine();
-            if (_instrumentInfo != null && _facades.Count > 0)
+            if (_instrumentInfo != null && _facades.ContainsKey(_instrumentInfo.SerialNumber))
             {
                 DisposeFacades(_instrumentInfo.SerialNumber);
             }
