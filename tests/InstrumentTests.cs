@@ -26,9 +26,10 @@ namespace Brimerel.MIP.AI.Engine.Tests
                 Assert.False(test.Engine.IsInstrumentConnectionOk);
                 var instruments = await test.Choose("3020-00102", "3020-00103", "1510-00102");
 
-                Assert.Equal(new[] { "3020-00102", "3020-00103" }, instruments.Select(x => x.SerialNumber).Where(x => x.EndsWith("02") || x.EndsWith("03")));
+                Assert.Contains(instruments, x => x.SerialNumber == "3020-00102");
+                Assert.Contains(instruments, x => x.SerialNumber == "3020-00103");
                 Assert.All(instruments, x => Assert.Equal(3020, x.InstrumentProductId));
-                Assert.Equal("2.01.12", instruments[0].FirmwareVersion);
+                Assert.Equal("2.01.12", instruments.First(x => x.SerialNumber == "3020-00102").FirmwareVersion);
                 Assert.True(test.Engine.IsInstrumentSerialNumberValid("1510-00102"));
                 Assert.False(test.Engine.IsInstrumentSerialNumberValid("1510-99999"));
                 Assert.True(test.Engine.IsInstrumentConnectionOk);
