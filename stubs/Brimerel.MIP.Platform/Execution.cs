@@ -237,55 +237,61 @@ namespace Brimerel.MIP.Platform.Domain
         {
             try
             {
-                foreach (var step in steps)
-                {
-                    StepStarted?.Invoke(this, new StepStartedEventArgs { Step = step });
-                    var wavelength = step.MeasuredWavelength();
-                    if (wavelength != 0 && (wavelength < reader.MinWavelength || wavelength > reader.MaxWavelength))
-                    {
-                        ExecutionError?.Invoke(this, new ExecutionErrorEventArgs { ErrorMessage = SimulatedReader.WavelengthOutOfRange.ToString() });
-                        SessionAborted?.Invoke(this, new SessionAbortedEventArgs());
-                        return;
-                    }
-                    step.Readings.Clear();
-                    foreach (var plate in session.PlateLayout.Plates)
-                    {
-                        var wells = plate.Wells.Where(x => x.Replicate?.Sample != null).ToList();
-                        foreach (var well in (wells.Count > 0 ? wells : plate.Wells).OrderBy(x => x.WellLocationY).ThenBy(x => x.WellLocationX))
-                        {
-                            while (_paused && !_aborting)
-                            {
-                                Thread.Sleep(WellMilliseconds);
-                            }
-                            if (_aborting)
-                            {
-                                SessionAborted?.Invoke(this, new SessionAbortedEventArgs());
-                                return;
-                            }
-                            Thread.Sleep(WellMilliseconds);
-                            var reading = new WellReading
-                            {
-                                PlateNumber = plate.PlateNumber,
-                                WellLocationX = well.WellLocationX,
-                                WellLocationY = well.WellLocationY,
-                                Value = Math.Round(wavelength / 1000.0 + 0.1 * (well.WellLocationX + 1) + 0.01 * (well.WellLocationY + 1), 4)
-                            };
-                            step.Readings.Add(reading);
-                            NewResponse?.Invoke(this, new ResponseEventArgs { Step = step, Reading = reading });
-                        }
-                    }
-                    StepEnded?.Invoke(this, new StepEndedEventArgs { Step = step });
-                    session.ExecutionLogs.Add(new ExecutionLog { Time = DateTime.UtcNow, Message = $"{step.Name}: {step.Readings.Count} wells measured." });
-                }
-                session.Save(session.GetLoadedPath());
-                AllDataSaved?.Invoke(this, EventArgs.Empty);
+                Measure(session, reader, steps);
             }
             finally
             {
-                RunJournal.Remove(session.GetLoadedPath());
                 reader.Info.State = InstrumentState.Idle;
                 _executing = false;
             }
+            // A run that the end of the process interrupted stays in the journal.
+            RunJournal.Remove(session.GetLoadedPath());
+        }
+
+        private void Measure(Session session, SimulatedReader reader, List<MeasurementStep> steps)
+        {
+            foreach (var step in steps)
+            {
+                StepStarted?.Invoke(this, new StepStartedEventArgs { Step = step });
+                var wavelength = step.MeasuredWavelength();
+                if (wavelength != 0 && (wavelength < reader.MinWavelength || wavelength > reader.MaxWavelength))
+                {
+                    ExecutionError?.Invoke(this, new ExecutionErrorEventArgs { ErrorMessage = SimulatedReader.WavelengthOutOfRange.ToString() });
+                    SessionAborted?.Invoke(this, new SessionAbortedEventArgs());
+                    return;
+                }
+                step.Readings.Clear();
+                foreach (var plate in session.PlateLayout.Plates)
+                {
+                    var wells = plate.Wells.Where(x => x.Replicate?.Sample != null).ToList();
+                    foreach (var well in (wells.Count > 0 ? wells : plate.Wells).OrderBy(x => x.WellLocationY).ThenBy(x => x.WellLocationX))
+                    {
+                        while (_paused && !_aborting)
+                        {
+                            Thread.Sleep(WellMilliseconds);
+                        }
+                        if (_aborting)
+                        {
+                            SessionAborted?.Invoke(this, new SessionAbortedEventArgs());
+                            return;
+                        }
+                        Thread.Sleep(WellMilliseconds);
+                        var reading = new WellReading
+                        {
+                            PlateNumber = plate.PlateNumber,
+                            WellLocationX = well.WellLocationX,
+                            WellLocationY = well.WellLocationY,
+                            Value = Math.Round(wavelength / 1000.0 + 0.1 * (well.WellLocationX + 1) + 0.01 * (well.WellLocationY + 1), 4)
+                        };
+                        step.Readings.Add(reading);
+                        NewResponse?.Invoke(this, new ResponseEventArgs { Step = step, Reading = reading });
+                    }
+                }
+                StepEnded?.Invoke(this, new StepEndedEventArgs { Step = step });
+                session.ExecutionLogs.Add(new ExecutionLog { Time = DateTime.UtcNow, Message = $"{step.Name}: {step.Readings.Count} wells measured." });
+            }
+            session.Save(session.GetLoadedPath());
+            AllDataSaved?.Invoke(this, EventArgs.Empty);
         }
     }
 }
