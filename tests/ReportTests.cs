@@ -42,7 +42,7 @@ namespace Brimerel.MIP.AI.Engine.Tests
 
                 var animl = XDocument.Parse(await test.Engine.GetReportAniML());
                 Assert.Equal(new[] { "SampleSet", "ExperimentStepSet" }, animl.Root.Elements().Select(x => x.Name.LocalName));
-                await test.Engine.ReconnectInstrument("1510-00401", true);
+                await test.Engine.ReconnectInstrument("1510-00401", false);
                 Assert.Empty(XDocument.Parse(await test.Engine.GetReportAniML()).Root.Elements());
             }
         }
