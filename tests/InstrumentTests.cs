@@ -46,7 +46,7 @@ namespace Brimerel.MIP.AI.Engine.Tests
                 test.Engine.InstrumentConnectionReady();
                 Assert.Empty(test.Of("InstrumentInfoUpdate"));
 
-                await test.Choose("3020-00104");
+                await test.Choose("3020-00104", "3020-00105");
                 test.Engine.InstrumentConnectionReady();
                 await test.Until(() => test.Of("InstrumentInfoUpdate").Count >= 3);
                 Assert.All(test.Of("InstrumentInfoUpdate"), x => Assert.Equal("3020-00104", x));

@@ -333,6 +333,7 @@ namespace Brimerel.MIP.AI.AIEngine
                 });
             }
 
+            this._instrument = await _instrumentFacade.GetInstrument(_instrumentInfo.SerialNumber);
             return aiInstruments;
         }
 
