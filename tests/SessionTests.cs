@@ -18,7 +18,7 @@ namespace Brimerel.MIP.AI.Engine.Tests
         {
             using (var test = new TestEngine())
             {
-                await test.Choose("3020-00201");
+                await test.Choose("3020-00201", "3020-00202");
                 var path = Path.Combine(_folder, "absorbance.json");
                 test.Engine.FilterPosition = 2;
                 test.Engine.OutputSessionPath = path;
@@ -27,7 +27,9 @@ namespace Brimerel.MIP.AI.Engine.Tests
                 var second = await test.Engine.CreateSession();
 
                 Assert.Equal(Path.Combine(_folder, "absorbance_1.json"), second.Message);
-                var step = (PhotometricFilterMeasurementStep)SessionExtensionMethods.GetSession(path, true, true, true, true).Protocol.ProtocolSteps.Single();
+                var session = SessionExtensionMethods.GetSession(path, true, true, true, true);
+                var step = (PhotometricFilterMeasurementStep)session.Protocol.ProtocolSteps.Single();
+                Assert.Equal("3020-00201", session.Instrument.SerialNumber);
                 Assert.Equal("Absorbance", step.Name);
                 Assert.Equal(new[] { Tuple.Create(2, 450) }, step.Filters.Select(x => Tuple.Create(x.FilterPosition, x.Wavelength)));
             }
