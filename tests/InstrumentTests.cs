@@ -34,6 +34,7 @@ namespace Brimerel.MIP.AI.Engine.Tests
                 Assert.False(test.Engine.IsInstrumentSerialNumberValid("1510-99999"));
                 Assert.True(test.Engine.IsInstrumentConnectionOk);
                 Assert.True(test.Engine.IsConnectionAvailable);
+                Assert.Empty(await test.Engine.GetConnectedInstrumentsAsync("3020-09999"));
             }
         }
 

@@ -136,18 +136,25 @@ namespace Brimerel.MIP.AI.Engine.Tests
                 var alpha = AddStep<AlphaFilterMeasurementStep>(session, StepType.AlphaMeasurementStep, "Alpha");
                 alpha.Filters.Add(new AlphaFilter { FilterPosition = 3, Wavelength = 570, Bandwidth = 100 });
                 alpha.Filters.Add(new AlphaFilter { FilterPosition = 3, Wavelength = 570, Bandwidth = 90 });
+                alpha.Filters.Add(new AlphaFilter { FilterPosition = 5 });
+                alpha.Filters.Add(new AlphaFilter { FilterPosition = 6, Wavelength = 665 });
                 var absorbance = AddStep<PhotometricFilterMeasurementStep>(session, StepType.PhotometricAbsorbanceMeasurementStep, "Absorbance");
                 absorbance.Filters.Add(new PhotometricFilter { FilterPosition = 1, Wavelength = 450 });
                 var trf = AddStep<TRFFilterMeasurementStep>(session, StepType.TRFMeasurementStep, "TRF");
                 trf.Filters.Add(new TRFFilterPair { EmissionFilter = new MeasurementFilter { FilterPosition = 4, Wavelength = 620 } });
                 trf.Filters.Add(new TRFFilterPair { EmissionFilter = new MeasurementFilter { FilterPosition = 6, Wavelength = 665 } });
+                AddStep<LuminometricMeasurementStep>(session, StepType.LuminescenceMeasurementStep, "Lumino").Filters.Add(new MeasurementFilter { FilterPosition = 6, Wavelength = 665 });
 
                 Assert.Equal(new[]
                 {
                     "Alpha step's filter in position 3 cannot be found from the instrument. ",
+                    "Alpha step's filter in position 6 cannot be found from the instrument. ",
                     "Absorbance step's filter in position 1 cannot be found from the instrument. ",
+                    "Lumino measurement step's filter in position 6 cannot be found from the instrument. ",
                     "TRF measurement step's filter in position 6 cannot be found from the instrument. "
                 }, (await test.Engine.ExecuteRunPreExecutionCheck(session)).Select(x => x.Message));
+                await test.Choose("1510-00306");
+                Assert.Empty(await test.Engine.ExecuteRunPreExecutionCheck(session));
 
                 session.Protocol.ProtocolSteps.Clear();
                 AddStep<MeasurementStep>(session, StepType.AbsorbanceMeasurementStep, "Wavelength");

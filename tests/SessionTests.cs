@@ -66,6 +66,9 @@ namespace Brimerel.MIP.AI.Engine.Tests
                 test.Engine.FilterPosition = 9;
                 test.Engine.OutputSessionPath = Path.Combine(_folder, "alpha.json");
                 Assert.Null(await test.Engine.CreateSession());
+                test.Engine.FilterPosition = 5;
+                test.Engine.OutputSessionPath = Path.Combine(_folder, "alpha.json");
+                Assert.True((await test.Engine.CreateSession()).Success);
 
                 test.Engine.StepTypeId = 1;
                 test.Engine.FilterPosition = 1;

@@ -302,6 +302,11 @@ namespace Brimerel.MIP.AI.AIEngine
                 _instrumentInfo = ii.FirstOrDefault();
             }
 
+            if (_instrumentInfo == null)
+            {
+                return new List<AIInstrumentInfo>();
+            }
+
             if (!_facades.ContainsKey(_instrumentInfo.SerialNumber))
             {
                 _sessionFacade = this._factory.GetSessionFacade(InstrumentIdentification.GetProduct(this._instrumentInfo.InstType.ProductId, this._instrumentInfo.InstType.Name));
@@ -420,14 +425,14 @@ namespace Brimerel.MIP.AI.AIEngine
 
                 var instrumentFilterWheel = _instrument.InstrumentModules.Where(x => x.FilterContainers.Count > 0).Select(x => x.FilterContainers).FirstOrDefault();
                 var preExecutionInformation = new List<PreExecutionInformation>();
-                if (instrumentFilterWheel.Count > 0 && instrumentFilterWheel.First().Filters.Count > 0)
+                if (instrumentFilterWheel?.Count > 0 && instrumentFilterWheel.First().Filters.Count > 0)
                 {
                     if (alphaFilters != null && alphaFilters.Count > 0)
                     {
                         // Check alpha step filters
                         foreach (var filter in alphaFilters)
                         {
-                            if (!instrumentFilterWheel.First().Filters.Any(x => x.Position == filter.FilterPosition && x.Wavelength == filter.Wavelength && x.Bandwidth == filter.Bandwidth || (x.Bandwidth == null && filter.Bandwidth == 0)))
+                            if (!instrumentFilterWheel.First().Filters.Any(x => x.Position == filter.FilterPosition && x.Wavelength == filter.Wavelength && (x.Bandwidth == filter.Bandwidth || (x.Bandwidth == null && filter.Bandwidth == 0))))
                             {
                                 var tempPreExecutionInformation = new PreExecutionInformation(PreExecutionInformationType.GeneralWarning)
                                 {
@@ -459,7 +464,7 @@ namespace Brimerel.MIP.AI.AIEngine
                         // Check lumino step's filters
                         foreach (var filter in luminoFilters)
                         {
-                            if (!instrumentFilterWheel.First().Filters.Any(x => x.Position == filter.FilterPosition && x.Wavelength == filter.Wavelength && x.Bandwidth == filter.Bandwidth || (x.Bandwidth == null && filter.Bandwidth == 0)))
+                            if (!instrumentFilterWheel.First().Filters.Any(x => x.Position == filter.FilterPosition && x.Wavelength == filter.Wavelength && (x.Bandwidth == filter.Bandwidth || (x.Bandwidth == null && filter.Bandwidth == 0))))
                             {
                                 var tempPreExecutionInformation = new PreExecutionInformation(PreExecutionInformationType.GeneralWarning)
                                 {
@@ -782,7 +787,7 @@ namespace Brimerel.MIP.AI.AIEngine
                                 var alphaFilter = new AlphaFilter()
                                 {
                                     Id = filter.Id,
-                                    Bandwidth = filter.Bandwidth.Value,
+                                    Bandwidth = filter.Bandwidth ?? 0,
                                     FilterPosition = filter.Position,
                                     Name = filter.Name,
                                     Wavelength = filter.Wavelength
