@@ -83,11 +83,12 @@ namespace Brimerel.MIP.AI.Engine.Tests
             var onResult = new ResultStep { Id = Guid.NewGuid(), Parent = onFirst, OrderNumber = 0 };
             var secondOnFirst = new ResultStep { Id = Guid.NewGuid(), Parent = first, OrderNumber = 1 };
             var onRead = new ResultStep { Id = Guid.NewGuid(), Parent = read, OrderNumber = 2 };
-            session.Protocol.ResultSteps.AddRange(new[] { onResult, onRead, secondOnFirst, onFirst });
+            var onSecondResult = new ResultStep { Id = Guid.NewGuid(), Parent = onResult, OrderNumber = 0 };
+            session.Protocol.ResultSteps.AddRange(new[] { onSecondResult, onResult, onRead, secondOnFirst, onFirst });
 
             var order = Helpers.OrderSteps(session);
 
-            Assert.Equal(new[] { first.Id, onFirst.Id, onResult.Id, secondOnFirst.Id, second.Id, onRead.Id }, order.Select(x => x.ResultGuid));
+            Assert.Equal(new[] { first.Id, onFirst.Id, onResult.Id, onSecondResult.Id, secondOnFirst.Id, second.Id, onRead.Id }, order.Select(x => x.ResultGuid));
             Assert.All(order, x => Assert.Equal(ExportReportType.Result, x.Type));
         }
 
@@ -109,7 +110,7 @@ namespace Brimerel.MIP.AI.Engine.Tests
         {
             var xml = Path.Combine(_folder, "report.xml");
             var data = Encoding.UTF8.GetBytes(TwoSessions);
-            Assert.False(Helpers.SaveReport(xml, ExportCommand.ExportToXml, data, SaveOptions.Append));
+            Assert.True(Helpers.SaveReport(xml, ExportCommand.ExportToXml, data, SaveOptions.Append));
             Assert.True(Helpers.SaveReport(xml, ExportCommand.ExportToXml, data));
             Assert.True(Helpers.SaveReport(xml, ExportCommand.ExportToXml, data, SaveOptions.Append));
             Assert.Equal(new[] { "a", "b", "a", "b" }, XDocument.Load(xml).Root.Elements("Session").Select(x => x.Attribute("name").Value));
@@ -133,6 +134,9 @@ namespace Brimerel.MIP.AI.Engine.Tests
             Assert.Equal(new[] { "Absorbance", "Notes" }, steps.Select(x => x.Attribute("name").Value));
             Assert.Equal("0.5", steps[0].Descendants(ns + "Well").Single().Value);
             Assert.Contains("XmlException", Helpers.ConvertXMLResultToAniML("<?xml version=\"1.0\"?><Sessions>"));
+
+            var marked = XDocument.Parse(Helpers.ConvertXMLResultToAniML("<Sessions><Session><Section name=\"A &amp; B\"><Sample name=\"x &lt; y\" /></Section></Session></Sessions>"));
+            Assert.Equal(new[] { "x < y", "A & B" }, marked.Root.Elements().Elements().Select(x => x.Attribute("name").Value));
         }
 
         [Fact]

@@ -154,7 +154,7 @@ namespace Brimerel.MIP.AI.AIEngine
                     var xdoc = new XmlDocument();
                     if (!string.IsNullOrEmpty(xmlInput))
                     {
-                        var encodingIndex = xmlInput.IndexOf("?>") + 2;
+                        var encodingIndex = xmlInput.Contains("?>") ? xmlInput.IndexOf("?>") + 2 : 0;
                         // remove encoding as documents are read to string
                         try
                         {
@@ -217,7 +217,7 @@ namespace Brimerel.MIP.AI.AIEngine
                                 doc.WriteAttributeString("seriesType", "EmbeddedXML");
                                 doc.WriteStartElement("IndividualValueSet");
                                 doc.WriteStartElement("EmbeddedXML");
-                                doc.WriteString(step.InnerXml);
+                                doc.WriteRaw(step.InnerXml);
 
                                 doc.WriteEndElement();
                                 doc.WriteEndElement();
@@ -234,7 +234,7 @@ namespace Brimerel.MIP.AI.AIEngine
                     doc.WriteEndDocument();
                 }
 
-                result = HttpUtility.HtmlDecode(outputStream.ToString());
+                result = outputStream.ToString();
 
                 var encodingIndex2 = result.IndexOf("?>") + 2;
                 result = result.Remove(0, encodingIndex2);
@@ -370,7 +370,7 @@ namespace Brimerel.MIP.AI.AIEngine
             }
             else if (type == ExportCommand.ExportToXml)
             {
-                if (saveOption != SaveOptions.Append)
+                if (saveOption != SaveOptions.Append || !File.Exists(filename))
                 {
                     // For xml just call appen or create the file for the first time
                     File.WriteAllBytes(filename, data);
@@ -446,10 +446,10 @@ namespace Brimerel.MIP.AI.AIEngine
                 info.WindowStyle = ProcessWindowStyle.Hidden;
                 Process p = new Process();
                 p.StartInfo = info;
-                p.Start();
+                var started = p.Start();
 
-                // Poll up to 10s if the process is done with the printing
-                if (!p.HasExited)
+                // Poll up to 10s if the process is done with the printing (none is started where a running viewer takes the verb)
+                if (started && !p.HasExited)
                     p.WaitForExit(10000);
                 p.EnableRaisingEvents = true;
                 try
@@ -635,6 +635,8 @@ namespace Brimerel.MIP.AI.AIEngine
                 var itemsWithThisParent = _stepsInOrderToExport.Where(x => x.ResultGuid == parentStepGuid);
                 if (itemsWithThisParent.Count() == 1)
                     _stepsInOrderToExport.Insert(_stepsInOrderToExport.IndexOf(itemsWithThisParent.First()) + 1 + resultStep.OrderNumber, stepToExport);
+                else
+                    added = false;
             }
             return added;
         }
