@@ -98,7 +98,7 @@ namespace Brimerel.MIP.AI.AIEngine
                 _instrumentFacade.InstrumentInfoUpdate -= instrumentFacade_InstrumentInfoUpdate;
                 _instrumentFacade.InstrumentUpdated -= new EventHandler<Instrument>(instrumentFacade_InstrumentUpdated);
                 _instrumentFacade.InstrumentProcedure -= instrumentFacade_InstrumentProcedure;
-                if (_instrumentInfoUpdateTimer != null) _instrumentInfoUpdateTimer.Elapsed -= instrumentFacade_instrumentInfoUpdateTimer_Elapsed;
+                if (_instrumentInfoUpdateTimer != null) _instrumentInfoUpdateTimer.Elapsed -= instrumentInfoUpdateTimer_Elapsed;
                 _instrumentInfoUpdateTimer?.Stop();
             }
 
@@ -262,7 +262,7 @@ namespace Brimerel.MIP.AI.AIEngine
             {
                 if (!_instrumentInfoUpdateTimer.Enabled)
                 {
-                    instrumentFacade_instrumentInfoUpdateTimer_Elapsed(this, null);
+                    instrumentInfoUpdateTimer_Elapsed(this, null);
                     _instrumentInfoUpdateTimer.Enabled = true;
                 }
             }
@@ -290,16 +290,16 @@ namespace Brimerel.MIP.AI.AIEngine
 
         public async Task<IEnumerable<AIInstrumentInfo>> GetConnectedInstrumentsAsync(string engineId = "")
         {
-            var ii = await _instrumentFacade.GetConnectedInstruments();
+            var connectedInstruments = await _instrumentFacade.GetConnectedInstruments();
             if (!string.IsNullOrEmpty(engineId))
             {
-                _instrumentInfo = ii.Where(x => x.SerialNumber.CompareTo(engineId) == 0).FirstOrDefault();
+                _instrumentInfo = connectedInstruments.Where(x => x.SerialNumber.CompareTo(engineId) == 0).FirstOrDefault();
                 _predefinedInstrumentId = engineId;
 
             }
             else
             {
-                _instrumentInfo = ii.FirstOrDefault();
+                _instrumentInfo = connectedInstruments.FirstOrDefault();
             }
 
             if (_instrumentInfo == null)
@@ -317,7 +317,7 @@ namespace Brimerel.MIP.AI.AIEngine
 
             var aiInstruments = new List<AIInstrumentInfo>();
 
-            var instruments = ii.Where(x => x.InstType.ProductId == this._instrumentInfo.InstType.ProductId
+            var instruments = connectedInstruments.Where(x => x.InstType.ProductId == this._instrumentInfo.InstType.ProductId
             && !x.State.HasFlag(InstrumentState.Installing));
             foreach (var instrument in instruments)
             {
@@ -383,7 +383,7 @@ namespace Brimerel.MIP.AI.AIEngine
                     if (session.Instrument.SerialNumber.CompareTo(_instrument.SerialNumber) != 0)
                     {
                         var message = $"ExecuteMethod warning: the specified instrument is not same as the instrument used in the session.";
-                        NewStatusEvent(null, $"{message}");
+                        NewStatusEvent(null, message);
                         session.Instrument = _instrument;
                     }
                     // always save to new session file (with incremented filename)
@@ -481,8 +481,8 @@ namespace Brimerel.MIP.AI.AIEngine
                         .Where(x => x.IsProtocolStep() && x.Type == StepType.TRFMeasurementStep && x as TRFFilterMeasurementStep != null).ToList();
                     foreach (var item in trfSteps)
                     {
-                        var wheel = (item as TRFFilterMeasurementStep);
-                        var filterContainerMissing = wheel.Filters.FirstOrDefault(filterPair =>
+                        var trfStep = item as TRFFilterMeasurementStep;
+                        var filterContainerMissing = trfStep.Filters.FirstOrDefault(filterPair =>
                             {
                                 return !instrumentFilters.Any(instrumentFilter =>
                                 {
@@ -563,9 +563,7 @@ namespace Brimerel.MIP.AI.AIEngine
 
         public async Task<bool> HasEngine()
         {
-            var result = _executionFacade.HasEngine();
-
-            return await Task.FromResult(result);
+            return await Task.FromResult(_executionFacade.HasEngine());
         }
 
         public async Task Pause(bool pause)
@@ -583,8 +581,8 @@ namespace Brimerel.MIP.AI.AIEngine
 
         public async Task<byte[]> GetReport(Session session, bool onlySelected = false, ExportCommand type = ExportCommand.ExportHtmlResource)
         {
-            var currentProcess = ContainerCreator.DefaultInstance.PlatformContainer.GetExportedValue<IAuthorization>();
-            currentProcess.GetCurrentUser();
+            var authorization = ContainerCreator.DefaultInstance.PlatformContainer.GetExportedValue<IAuthorization>();
+            authorization.GetCurrentUser();
 
             var uiData = await GetUIData();
 
@@ -916,18 +914,18 @@ namespace Brimerel.MIP.AI.AIEngine
             }
         }
 
-        private async void instrumentFacade_instrumentInfoUpdateTimer_Elapsed(object sender, ElapsedEventArgs e)
+        private async void instrumentInfoUpdateTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
             if (InstrumentInfoUpdate != null && IsInstrumentConnectionOk)
             {
                 if (_instrument != null)
                 {
-                    var instrumentInfo = await _instrumentFacade.GetConnectedInstruments();
+                    var connectedInstruments = await _instrumentFacade.GetConnectedInstruments();
                     var instrument = await _instrumentFacade.GetInstrument(_instrument.SerialNumber);
-                    var ii = instrumentInfo.Where(x => x.SerialNumber == _instrument.SerialNumber).FirstOrDefault();
-                    if (ii != null)
+                    var instrumentInfo = connectedInstruments.Where(x => x.SerialNumber == _instrument.SerialNumber).FirstOrDefault();
+                    if (instrumentInfo != null)
                     {
-                        InstrumentInfoUpdate(this, new Tuple<InstrumentInfo, Instrument>(ii, instrument));
+                        InstrumentInfoUpdate(this, new Tuple<InstrumentInfo, Instrument>(instrumentInfo, instrument));
                     }
                 }
             }
@@ -1003,7 +1001,7 @@ namespace Brimerel.MIP.AI.AIEngine
                 {
                     message += $". Message: {e.UserActionPackage.Message}";
                 }
-                NewStatusEvent(this, $"{message}");
+                NewStatusEvent(this, message);
                 await Task.Delay(pauseTime);
             }
             else
@@ -1015,7 +1013,7 @@ namespace Brimerel.MIP.AI.AIEngine
                     {
                         message += $". Message: {e.UserActionPackage.Message}";
                     }
-                    NewStatusEvent(this, $"{message}");
+                    NewStatusEvent(this, message);
 
                     await Task.Delay(UserActionDelay * 1000);
                 }
@@ -1058,7 +1056,7 @@ namespace Brimerel.MIP.AI.AIEngine
         public void InitializeStatusEventTimer(int timer)
         {
             _instrumentInfoUpdateTimer = new Timer(timer);
-            _instrumentInfoUpdateTimer.Elapsed += instrumentFacade_instrumentInfoUpdateTimer_Elapsed;
+            _instrumentInfoUpdateTimer.Elapsed += instrumentInfoUpdateTimer_Elapsed;
         }
         private void DisposeFacades(string serial)
         {
