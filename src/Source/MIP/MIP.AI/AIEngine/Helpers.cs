@@ -182,11 +182,11 @@ namespace Brimerel.MIP.AI.AIEngine
                             {
                                 doc.WriteStartElement("SampleSet");
 
-                                var instertedSamples = new List<XmlNode>();
+                                var insertedSamples = new List<XmlNode>();
 
                                 foreach (XmlNode sample in samplesList)
                                 {
-                                    var sCount = instertedSamples.Where(x => x.Attributes["name"].Value.CompareTo(sample.Attributes["name"].Value) == 0).Count();
+                                    var sCount = insertedSamples.Where(x => x.Attributes["name"].Value.CompareTo(sample.Attributes["name"].Value) == 0).Count();
                                     if (sCount == 0)
                                     {
                                         // Write result to file
@@ -194,7 +194,7 @@ namespace Brimerel.MIP.AI.AIEngine
                                         doc.WriteAttributeString("name", sample.Attributes["name"].Value);
                                         doc.WriteEndElement();
 
-                                        instertedSamples.Add(sample);
+                                        insertedSamples.Add(sample);
                                     }
                                 }
                                 doc.WriteEndElement();
@@ -261,10 +261,10 @@ namespace Brimerel.MIP.AI.AIEngine
         /// Check if a file name contains placeholders, assign sthe actual values and returns the file name.
         /// Name placeholders have the form {PlaceholderName}, such as {Session}.
         /// </summary>
-        /// <param name="_session">The session from where placeholder values will be extracted</param>
+        /// <param name="session">The session from where placeholder values will be extracted</param>
         /// <param name="origFileName">The original file name to check for replaceable placeholders.</param>
         /// <returns></returns>
-        public static string ExtractFileNamePlaceholders(Session _session, string origFileName)
+        public static string ExtractFileNamePlaceholders(Session session, string origFileName)
         {
             string keyword = origFileName;
             string placeHolderDef = String.Empty;
@@ -281,8 +281,8 @@ namespace Brimerel.MIP.AI.AIEngine
                     //find placeholder names, mark for replacement
                     placeHolderDef = keyword.Substring(startTagPos + 1, endTagPos - startTagPos - 1);
                     DateTime exportDate;
-                    if (_session.ExecutionStart.HasValue)
-                        exportDate = _session.ExecutionStart.Value.ToLocalTime();
+                    if (session.ExecutionStart.HasValue)
+                        exportDate = session.ExecutionStart.Value.ToLocalTime();
                     else
                         exportDate = DateTime.Now;
 
@@ -310,17 +310,17 @@ namespace Brimerel.MIP.AI.AIEngine
                             phText = exportDate.Second.ToString();
                             break;
                         case "platename":
-                            phText = _session.PlateLayout.Plates.OrderBy(x => x.PlateNumber).First().Name;
+                            phText = session.PlateLayout.Plates.OrderBy(x => x.PlateNumber).First().Name;
                             break;
                         case "sessionname":
-                            phText = _session.Name;
+                            phText = session.Name;
                             break;
                         case "username":
-                            int pos = _session.User.Name.LastIndexOf("\\");
+                            int pos = session.User.Name.LastIndexOf("\\");
                             if (pos > 0)
-                                phText = _session.User.Name.Substring(pos + 1);
+                                phText = session.User.Name.Substring(pos + 1);
                             else
-                                phText = _session.User.Name;
+                                phText = session.User.Name;
                             break;
                         default:
                             break;
@@ -473,7 +473,6 @@ namespace Brimerel.MIP.AI.AIEngine
         /// <param name="body">The body.</param>
         /// <param name="attachment">The attachment.</param>
         /// <returns></returns>
-        #endregion
         public async static Task<bool> SendMailAsync(string server, string address, string emailSenderAddress, string subject, string body, string attachment = "")
         {
             try
@@ -501,6 +500,7 @@ namespace Brimerel.MIP.AI.AIEngine
                 return false;
             }
         }
+        #endregion
 
         #region Private methods
 
@@ -598,20 +598,19 @@ namespace Brimerel.MIP.AI.AIEngine
         private static bool AddExportResultItem(Step step, Step parentStep = null)
         {
             bool added = true;
-            var parent = parentStep;
             // Assign guid, name and list type
             var stepToExport = new ReportExportType
             {
                 ResultGuid = step.Id,
                 Type = ExportReportType.Result,
-                ExportList = step.Type == StepType.AreaScan || step.Type == StepType.LineScan || step.Type == StepType.Scan ? true : false,
+                ExportList = step.Type == StepType.AreaScan || step.Type == StepType.LineScan || step.Type == StepType.Scan,
                 XmlData = string.Empty
             };
 
             // If the parent is not set, it has no dependency
-            if (parent == null || parent != null && (parent.Type == StepType.Read
-                                                     || parent.Type == StepType.Filter
-                                                     || parentStep.Type == StepType.Condition))
+            if (parentStep == null || parentStep != null && (parentStep.Type == StepType.Read
+                                                             || parentStep.Type == StepType.Filter
+                                                             || parentStep.Type == StepType.Condition))
             {
                 _stepsInOrderToExport.Add(stepToExport);
                 return added;
@@ -709,7 +708,7 @@ namespace Brimerel.MIP.AI.AIEngine
             writer.WriteAttributeString("xsi", "noNamespaceSchemaLocation", "http://www.w3.org/2001/XMLSchema-instance", "SkanItResultSchema.xsd");
         }
         #endregion
-    }
 
-    #endregion
+        #endregion
+    }
 }
