@@ -608,9 +608,9 @@ namespace Brimerel.MIP.AI.AIEngine
             };
 
             // If the parent is not set, it has no dependency
-            if (parentStep == null || parentStep != null && (parentStep.Type == StepType.Read
-                                                             || parentStep.Type == StepType.Filter
-                                                             || parentStep.Type == StepType.Condition))
+            if (parentStep == null || parentStep.Type == StepType.Read
+                                   || parentStep.Type == StepType.Filter
+                                   || parentStep.Type == StepType.Condition)
             {
                 _stepsInOrderToExport.Add(stepToExport);
                 return added;
